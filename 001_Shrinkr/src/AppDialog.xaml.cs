@@ -62,5 +62,3 @@ public partial class AppDialog : Window
                             DialogKind kind = DialogKind.Info) =>
         new AppDialog(owner, title, kind, heading, body, "OK", null).ShowDialog();
 }
-
-public enum DialogKind { Info, Warning, Error, Question, Remove }

@@ -18,7 +18,7 @@ public sealed class AppSettings
     public string? LastSourceFolder { get; set; }
     public string? AcceptedAgreement { get; set; }
 
-    public ResizeMode ResizeMode { get; set; } = ResizeMode.FitWithin;
+    public ResizeMode ResizeMode { get; set; } = ResizeMode.MaxDimensions;
     public int MaxWidth { get; set; } = 1920;
     public int MaxHeight { get; set; } = 1920;
     public int ScalePercent { get; set; } = 50;

@@ -1,4 +1,6 @@
 using System.Collections.ObjectModel;
+using System.IO;
+using Shrinkr.Licensing;
 using Shrinkr.Core;
 
 namespace Shrinkr;
@@ -171,7 +173,7 @@ public sealed class MainViewModel : Observable
     // --- Settings, bound to the window. -----------------------------------
 
     public bool ResizeNone          { get => _settings.ResizeMode == ResizeMode.None;          set { if (value) SetResize(ResizeMode.None); } }
-    public bool ResizeFit           { get => _settings.ResizeMode == ResizeMode.Fit;           set { if (value) SetResize(ResizeMode.Fit); } }
+    public bool ResizeFit           { get => _settings.ResizeMode == ResizeMode.MaxDimensions;           set { if (value) SetResize(ResizeMode.MaxDimensions); } }
     public bool ResizePercent       { get => _settings.ResizeMode == ResizeMode.Percent;       set { if (value) SetResize(ResizeMode.Percent); } }
 
     private void SetResize(ResizeMode mode)
@@ -205,9 +207,9 @@ public sealed class MainViewModel : Observable
     public int  TargetSizeKb    { get => _settings.TargetSizeKb;  set { _settings.TargetSizeKb  = Math.Max(1, value); OnPropertyChanged(nameof(TargetSizeKb)); } }
     public bool KeepMetadata    { get => _settings.KeepMetadata;  set { _settings.KeepMetadata  = value; OnPropertyChanged(nameof(KeepMetadata)); } }
 
-    public bool SaveToChosenFolder { get => _settings.OutputMode == OutputMode.ChooseFolder; set { if (value) SetOutputMode(OutputMode.ChooseFolder); } }
+    public bool SaveToChosenFolder { get => _settings.OutputMode == OutputMode.ChosenFolder; set { if (value) SetOutputMode(OutputMode.ChosenFolder); } }
     public bool SaveToSubfolder    { get => _settings.OutputMode == OutputMode.Subfolder;     set { if (value) SetOutputMode(OutputMode.Subfolder); } }
-    public bool ReplaceOriginals   { get => _settings.OutputMode == OutputMode.Overwrite;     set { if (value) SetOutputMode(OutputMode.Overwrite); } }
+    public bool ReplaceOriginals   { get => _settings.OutputMode == OutputMode.ReplaceOriginals;     set { if (value) SetOutputMode(OutputMode.ReplaceOriginals); } }
 
     public OutputMode OutputMode => _settings.OutputMode;
 
@@ -252,7 +254,7 @@ public sealed class MainViewModel : Observable
     /// <summary>Shown in the "Image size" header when the section is collapsed.</summary>
     public string SizeSummary => _settings.ResizeMode switch
     {
-        ResizeMode.Fit      => $"Fit {MaxWidth} × {MaxHeight}",
+        ResizeMode.MaxDimensions => $"Fit {MaxWidth} × {MaxHeight}",
         ResizeMode.Percent  => $"{ScalePercent}%",
         ResizeMode.LongEdge => $"Long edge {LongEdge} px",
         _                   => "Original size",
@@ -282,7 +284,7 @@ public sealed class MainViewModel : Observable
     public string SaveToSummary => _settings.OutputMode switch
     {
         OutputMode.Subfolder => $"\"{SubfolderName}\" subfolder",
-        OutputMode.Overwrite => "Replace originals",
+        OutputMode.ReplaceOriginals => "Replace originals",
         _                    => "Ask each time",
     };
 

@@ -172,7 +172,7 @@ public partial class MainWindow : Window
         var collector = new SyncProgress(r =>
         {
             results.Add(r);
-            progress.Report(r);
+            ((IProgress<ShrinkResult>)progress).Report(r);
         });
 
         _cancel = new CancellationTokenSource();
@@ -213,7 +213,7 @@ public partial class MainWindow : Window
         var sourceFolder = _vm.Items[0].Folder;
         switch (_vm.OutputMode)
         {
-            case OutputMode.SiblingFolder:
+            case OutputMode.Subfolder:
             {
                 var name = _vm.ValidSubfolderName;
                 if (name is null)

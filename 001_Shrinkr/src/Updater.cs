@@ -64,7 +64,7 @@ public static class Updater
         var version = update.TargetFullRelease.Version;
         if (!AppDialog.Confirm(owner, "Update available", $"Shrinkr {version} is available",
                 $"You have version {AboutWindow.Version}. Update now? Shrinkr will download it and restart (your settings and license stay as they are).",
-                confirmLabel: "Update now", cancelLabel: "Later"))
+                confirm: "Update now", cancel: "Later"))
         {
             return;
         }
