@@ -32,6 +32,7 @@ public static partial class LicenseKey
 {
     private const string Prefix = "SHRINKR-";
     private const string Lifetime = "LIFETIME";
+    private static readonly LicenseCheck Malformed = new(LicenseStatus.Invalid, "That isn't a Shrinkr license key");
 
     public static string NormalizeEmail(string email) => email.Trim().ToLowerInvariant();
 
@@ -39,13 +40,14 @@ public static partial class LicenseKey
     {
         var parts = (key ?? "").Trim().Split('-', 3);
         if (parts.Length != 3 || parts[0] + "-" != Prefix || string.IsNullOrWhiteSpace(email))
-            return new(LicenseStatus.Invalid, "That isn't a Shrinkr license key");
+            return Malformed;
 
+        var lifetime = parts[1] == Lifetime;
         DateOnly expires;
-        if (parts[1] == Lifetime)
+        if (lifetime)
             expires = DateOnly.MaxValue;
         else if (!DateOnly.TryParseExact(parts[1], "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out expires))
-            return new(LicenseStatus.Invalid, "That isn't a Shrinkr license key");
+            return Malformed;
 
         byte[] signature;
         try
@@ -54,7 +56,7 @@ public static partial class LicenseKey
         }
         catch (FormatException)
         {
-            return new(LicenseStatus.Invalid, "That isn't a Shrinkr license key");
+            return Malformed;
         }
 
         var normalized = NormalizeEmail(email);
@@ -62,7 +64,6 @@ public static partial class LicenseKey
         if (!verifier.VerifyData(signed, signature, HashAlgorithmName.SHA256))
             return new(LicenseStatus.Invalid, "That license key isn't valid for this email address");
 
-        var lifetime = parts[1] == Lifetime;
         if (!lifetime && expires < today)
             return new(LicenseStatus.Expired, $"This license expired on {expires:d MMM yyyy}", expires);
 
