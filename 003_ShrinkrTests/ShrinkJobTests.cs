@@ -114,6 +114,12 @@ public class ShrinkJobTests
         using var replaced = new MagickImage(source);
         Assert.Equal(200u, replaced.Width);
         Assert.Equal([source], Directory.GetFiles(_folder));
+
+        // The name is taken again once the original is gone: the row fails, but the new bytes stay.
+        var (_, failed) = await Run(vm, _folder, path => { File.Delete(path); File.WriteAllText(path, "taken"); });
+        Assert.NotNull(failed.Single().Error);
+        using var kept = new MagickImage(Directory.GetFiles(_folder, "*.shrinkr-tmp").Single());
+        Assert.Equal(100u, kept.Width);
     }
 
     [Fact]

@@ -165,7 +165,8 @@ public static class ImageShrinker
 
     /// <summary>
     /// Writes <paramref name="bytes"/> to a temporary file next to the output, removes the original
-    /// and moves the temporary file into place.
+    /// and moves the temporary file into place. If the move fails once the original is gone, the
+    /// temporary file is kept, as it then holds the only copy of the image.
     /// </summary>
     private static void ReplaceOriginal(ShrinkJob job, byte[] bytes, ShrinkOptions options)
     {
@@ -173,6 +174,7 @@ public static class ImageShrinker
         // volume as the destination.
         var temp = Path.Combine(Path.GetDirectoryName(job.OutputPath)!,
             "." + Path.GetFileName(job.OutputPath) + ".shrinkr-tmp");
+        var originalRemoved = false;
 
         try
         {
@@ -182,12 +184,13 @@ public static class ImageShrinker
             // overwrite throws when the destination exists, and the destination is often the
             // source itself.
             options.RemoveOriginal(job.SourcePath);
+            originalRemoved = true;
 
             File.Move(temp, job.OutputPath);
         }
         finally
         {
-            if (File.Exists(temp))
+            if (!originalRemoved && File.Exists(temp))
                 File.Delete(temp);
         }
     }
