@@ -1,31 +1,10 @@
-using System;
-using System.IO;
-using ImageMagick;
-
 namespace Shrinkr.Core;
 
 /// <summary>
 /// Options for shrinking images: resizing, output format, quality, target size, metadata and where results go.
 /// </summary>
-public sealed record ShrinkOptions()
+public sealed record ShrinkOptions
 {
-    private ShrinkOptions(ShrinkOptions original)
-    {
-        ResizeMode = original.ResizeMode;
-        MaxWidth = original.MaxWidth;
-        MaxHeight = original.MaxHeight;
-        LongEdge = original.LongEdge;
-        ScalePercent = original.ScalePercent;
-        Format = original.Format;
-        Quality = original.Quality;
-        TargetSizeKb = original.TargetSizeKb;
-        KeepMetadata = original.KeepMetadata;
-        OutputMode = original.OutputMode;
-        OutputFolder = original.OutputFolder;
-        SubfolderName = original.SubfolderName;
-        RemoveOriginal = original.RemoveOriginal;
-    }
-
     /// <summary>How dimensions shrink: None, MaxDimensions, Percent, or LongEdge. Default MaxDimensions.</summary>
     public ResizeMode ResizeMode
     {
