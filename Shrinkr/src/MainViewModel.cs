@@ -49,7 +49,7 @@ public sealed class MainViewModel : Observable
         get => _isBusy;
         set
         {
-            if (Set(ref _isBusy, value, nameof(IsBusy)))
+            if (Set(ref _isBusy, value))
             {
                 OnPropertyChanged(nameof(IsIdle));
                 OnPropertyChanged(nameof(CanShrink));
@@ -69,7 +69,7 @@ public sealed class MainViewModel : Observable
         get => _isLicensed;
         private set
         {
-            if (Set(ref _isLicensed, value, nameof(IsLicensed)))
+            if (Set(ref _isLicensed, value))
             {
                 OnPropertyChanged(nameof(CanShrink));
                 OnPropertyChanged(nameof(IsUnlicensed));
@@ -89,7 +89,7 @@ public sealed class MainViewModel : Observable
     public string LicenseBadge
     {
         get => _licenseBadge;
-        private set => Set(ref _licenseBadge, value, nameof(LicenseBadge));
+        private set => Set(ref _licenseBadge, value);
     }
 
     /// <summary>True when the licence runs out soon, or has no licence at all; drives the highlighted badge style.</summary>
@@ -97,7 +97,7 @@ public sealed class MainViewModel : Observable
     public bool LicenseNeedsAttention
     {
         get => _licenseNeedsAttention;
-        private set => Set(ref _licenseNeedsAttention, value, nameof(LicenseNeedsAttention));
+        private set => Set(ref _licenseNeedsAttention, value);
     }
 
     /// <summary>Pulls the header badge and the Shrink button's enabled state from the manager's current licence.</summary>
@@ -123,35 +123,35 @@ public sealed class MainViewModel : Observable
     public double Progress
     {
         get => _progress;
-        set => Set(ref _progress, value, nameof(Progress));
+        set => Set(ref _progress, value);
     }
 
     private string _statusText = "Drop images or folders to get started.";
     public string StatusText
     {
         get => _statusText;
-        set => Set(ref _statusText, value, nameof(StatusText));
+        set => Set(ref _statusText, value);
     }
 
     private string _liveSavings = "";
     public string LiveSavings
     {
         get => _liveSavings;
-        set => Set(ref _liveSavings, value, nameof(LiveSavings));
+        set => Set(ref _liveSavings, value);
     }
 
     private bool _isDragOver;
     public bool IsDragOver
     {
         get => _isDragOver;
-        set => Set(ref _isDragOver, value, nameof(IsDragOver));
+        set => Set(ref _isDragOver, value);
     }
 
     private RunSummary? _summary;
     public RunSummary? Summary
     {
         get => _summary;
-        set => Set(ref _summary, value, nameof(Summary));
+        set => Set(ref _summary, value);
     }
 
     private string? _lastOutputFolder;
@@ -160,7 +160,7 @@ public sealed class MainViewModel : Observable
         get => _lastOutputFolder;
         set
         {
-            if (Set(ref _lastOutputFolder, value, nameof(LastOutputFolder)))
+            if (Set(ref _lastOutputFolder, value))
             {
                 _settings.LastOutputFolder = value;
                 OnPropertyChanged(nameof(HasOutputFolder));
