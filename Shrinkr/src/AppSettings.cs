@@ -27,7 +27,7 @@ public sealed class AppSettings
     public int Quality { get; set; } = 82;
     public int TargetSizeKb { get; set; } = 500;
 
-    public string SubfolderName { get; set; } = "Shrinkr";
+    public string SubfolderName { get; set; } = ShrinkOptions.DefaultSubfolderName;
 
     public bool SizeExpanded { get; set; } = true;
     public bool OutputExpanded { get; set; } = true;

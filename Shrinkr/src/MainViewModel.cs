@@ -359,7 +359,7 @@ public sealed class MainViewModel : Observable
     {
         OutputMode   = _settings.OutputMode,
         OutputFolder = outputFolder,
-        SubfolderName = ValidSubfolderName ?? "Shrinkr",
+        SubfolderName = ValidSubfolderName ?? ShrinkOptions.DefaultSubfolderName,
         RemoveOriginal = removeOriginal,
         ResizeMode   = _settings.ResizeMode,
         MaxWidth     = _settings.MaxWidth,
