@@ -3,7 +3,6 @@ using System.IO;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Navigation;
-using Shrinkr.Licensing;
 
 namespace Shrinkr;
 
